@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using PosInterface.CommandMessage;
 using PosInterface.CommandExecutor;
-using PosInterface.ResponseMessage;
 using System.Threading;
 
 namespace PosInterface

@@ -156,6 +156,7 @@ namespace PosInterface.CommandExecutor
                     {
                         isError = true;
                         ExecutionError(ex, "دریافت پاسخ ناموفق");
+                        return;
                     }
                 }
                 this.expectedResponseCount--;
@@ -179,6 +180,8 @@ namespace PosInterface.CommandExecutor
                     ExecutionError("پاسخ کاملی از پوز دریافت نشد");
                     return;
                 }
+                if (PosRequsetToFinishExecution(result))
+                    break;
             }
 
             Close();
@@ -356,6 +359,8 @@ namespace PosInterface.CommandExecutor
                     ExecutionError("پاسخ کاملی از پوز دریافت نشد");
                     return;
                 }
+                if (PosRequsetToFinishExecution(result))
+                    break;
             }
 
             Close();
