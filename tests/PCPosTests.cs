@@ -131,14 +131,14 @@ namespace PosInterface.Tests
         }
 
         [Fact]
-        public void SecondRequestWhileOneRunsIsRefused()
+        public async Task SecondRequestWhileOneRunsIsRefused()
         {
             Task<string> request = TerminalFixture.TakeRequest(port);
             RecordingHandler first = new RecordingHandler();
             RecordingHandler second = new RecordingHandler();
 
             pos.DoASyncPayment("100", "", "18", DateTime.Now, first);
-            string sent = request.Result;
+            string sent = await request;
             pos.DoASyncPayment("200", "", "19", DateTime.Now, second);
 
             Assert.True(second.Finished.WaitOne(5000));
@@ -161,19 +161,21 @@ namespace PosInterface.Tests
         }
 
         [Fact]
-        public void StopEndsAWaitingRequest()
+        public async Task StopEndsAWaitingRequest()
         {
             Task<string> request = TerminalFixture.TakeRequest(port);
             pos.DoASyncPayment("100", "", "21", DateTime.Now, new RecordingHandler());
-            request.Wait();
+            await request;
+            // The library now listens for the reply.
             Thread.Sleep(300);
 
             pos.Stop();
 
             Assert.False(PCPos.IsExecutionInProgress);
             request = TerminalFixture.TakeRequest(port);
-            Task.Run(() => Answer(request.Result));
+            Task<bool> answered = Task.Run(() => Answer(request.Result));
             Assert.Equal(0, pos.DoSyncPayment("300", "", "22", DateTime.Now).ErrorCode);
+            Assert.True(await answered);
         }
 
         [Fact]
