@@ -55,10 +55,11 @@ namespace PosInterface
                 if (!string.IsNullOrEmpty(filename))
                 {
                     // Opens in append mode, so each call adds to the day's file.
-                    StreamWriter w = new StreamWriter(filename, true);
-                    w.WriteLine(DateTime.Now.ToString() + "   " + message);
-                    w.WriteLine("------------------------------------------------------------------------");
-                    w.Close();
+                    using (StreamWriter w = new StreamWriter(filename, true))
+                    {
+                        w.WriteLine(DateTime.Now.ToString() + "   " + message);
+                        w.WriteLine("------------------------------------------------------------------------");
+                    }
                     GC.Collect();
                     GC.WaitForPendingFinalizers();
                 }
@@ -85,16 +86,17 @@ namespace PosInterface
 
                 if (!string.IsNullOrEmpty(filename))
                 {
-                    StreamWriter w = new StreamWriter(filename, true);
                     string outStr;
                     if (EX.InnerException != null)
                         outStr = "User:" + message + "- EX Message : " + EX.Message + "-StackTrace :" + EX.StackTrace + "-InnerExep:" + EX.InnerException.Message;
                     else
                         outStr = "User:" + message + "- EX Message : " + EX.Message + "-StackTrace :" + EX.StackTrace;
 
-                    w.WriteLine(DateTime.Now.ToString() + "   " + outStr);
-                    w.WriteLine("------------------------------------------------------------------------");
-                    w.Close();
+                    using (StreamWriter w = new StreamWriter(filename, true))
+                    {
+                        w.WriteLine(DateTime.Now.ToString() + "   " + outStr);
+                        w.WriteLine("------------------------------------------------------------------------");
+                    }
                     GC.Collect();
                     GC.WaitForPendingFinalizers();
                 }

@@ -835,9 +835,9 @@ namespace PosInterface
 
             }
 
-            // Polls until the aborted thread leaves the Running state before the executor is
-            // closed underneath it.
-            while (currentExecuterThread != null && currentExecuterThread.ThreadState == ThreadState.Running)
+            // Polls until the aborted thread has ended, so that the executor is not closed
+            // underneath it.
+            while (currentExecuterThread != null && currentExecuterThread.IsAlive)
             {
                 Thread.Sleep(10);
             }
@@ -850,11 +850,13 @@ namespace PosInterface
         }
 
         /// <summary>
-        /// Checks only that the item counts match, not what the items contain. A null argument
-        /// throws on Split.
+        /// Checks only that the item counts match, not what the items contain. A null list fails
+        /// the check.
         /// </summary>
         private bool CheckBillParam(string PaymentIds, string BillIds, ref String Message)
         {
+            if (PaymentIds == null || BillIds == null)
+                return false;
             // An empty string splits into one empty item, so two empty inputs count as equal.
             string[] vPaymentId = PaymentIds.Split(';');
             string[] vBillId = BillIds.Split(';');

@@ -89,7 +89,7 @@ namespace PosInterface
         string Hex2Str(string srIn)
         {
             // Convert String of ASCII Codes to the Unicode String
-            string srOut = Encoding.Unicode.GetString(Utility.HexToBin(srIn));
+            string srOut = Encoding.ASCII.GetString(Utility.HexToBin(srIn));
             return srOut;
         }
 

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using PosTerminal;
@@ -164,13 +166,21 @@ namespace PosInterface.Tests
         public async Task StopEndsAWaitingRequest()
         {
             Task<string> request = TerminalFixture.TakeRequest(port);
-            pos.DoASyncPayment("100", "", "21", DateTime.Now, new RecordingHandler());
+            RecordingHandler handler = new RecordingHandler { FinishDelay = 300 };
+            pos.DoASyncPayment("100", "", "21", DateTime.Now, handler);
             await request;
-            // The library now listens for the reply.
+            // The library now listens for the reply, and reads one that never ends.
+            Thread.Sleep(300);
+            Socket reply = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            reply.Connect(IPAddress.Loopback, port);
+            reply.Send(Encoding.ASCII.GetBytes("$POSBUY,00,100,"));
             Thread.Sleep(300);
 
             pos.Stop();
 
+            // Stop returns once the request's thread has ended.
+            Assert.StartsWith("دریافت پاسخ ناموفق", Assert.Single(handler.Finishes));
+            reply.Close();
             Assert.False(PCPos.IsExecutionInProgress);
             request = TerminalFixture.TakeRequest(port);
             Task<bool> answered = Task.Run(() => Answer(request.Result));
@@ -245,16 +255,20 @@ namespace PosInterface.Tests
             PCPos pos = terminals.Pos("lan");
             RecordingHandler differ = new RecordingHandler();
             RecordingHandler eleven = new RecordingHandler();
+            RecordingHandler none = new RecordingHandler();
             string ids = string.Join(";", Enumerable.Range(1, 11));
 
             pos.DoASyncBillPayment("1;2", "1", DateTime.Now, differ);
             Assert.True(differ.Finished.WaitOne(5000));
+            pos.DoASyncBillPayment(null, "1", DateTime.Now, none);
+            Assert.True(none.Finished.WaitOne(5000));
             pos.DoASyncBillPayment(ids, ids, DateTime.Now, eleven);
             Assert.True(eleven.Finished.WaitOne(5000));
 
             Assert.Equal("فرمت درخواست ورودی صحیح نیستتعداد شناسه قبض ها و شناسه پرداخت ها برابر نیست", Assert.Single(differ.Finishes));
+            Assert.Equal("فرمت درخواست ورودی صحیح نیست", Assert.Single(none.Finishes));
             Assert.Equal("فراخوانی درخواست برای حداکثر ۱۰ قبض مجاز است", Assert.Single(eleven.Finishes));
-            Assert.Empty(differ.Results.Concat(eleven.Results));
+            Assert.Empty(differ.Results.Concat(none.Results).Concat(eleven.Results));
         }
     }
 }

@@ -117,6 +117,7 @@ namespace PosInterface.Tests
         public readonly List<TransactionResult> Results = new List<TransactionResult>();
         public readonly List<string> Finishes = new List<string>();
         public readonly ManualResetEvent Finished = new ManualResetEvent(false);
+        public int FinishDelay;
 
         public void OnTransactionDone(TransactionResult result)
         {
@@ -125,6 +126,7 @@ namespace PosInterface.Tests
 
         public void OnFinish(string message)
         {
+            Thread.Sleep(FinishDelay);
             lock (this) Finishes.Add(message);
             Finished.Set();
         }

@@ -129,7 +129,7 @@ namespace PosInterface.CommandExecutor
                         var cnt = serialPort.BytesToRead;
                         if (cnt > 0)
                         {
-                            serialPort.Read(buffer, length, cnt);
+                            cnt = serialPort.Read(buffer, length, Math.Min(cnt, maxCommandLen - length));
                             length += cnt;
                         }
                         else
@@ -143,9 +143,14 @@ namespace PosInterface.CommandExecutor
                         {
                             cnt = this.expectedResponseCount;
                             var res = result.Clone();
+                            var worker = Thread.CurrentThread;
                             Thread t = new Thread(()=> {
                                 handler.OnTransactionDone(res);
-                                if (cnt == 1 || PosRequsetToFinishExecution(res)) OnFinish("پایان عملیات");
+                                if (cnt == 1 || PosRequsetToFinishExecution(res))
+                                {
+                                    worker.Join();
+                                    OnFinish("پایان عملیات");
+                                }
                             });
                             t.IsBackground = true;
                             t.Start();
@@ -318,12 +323,14 @@ namespace PosInterface.CommandExecutor
                         {
                             int cnt = this.expectedResponseCount;
                             var res = result.Clone();
+                            var worker = Thread.CurrentThread;
                             Thread t = new Thread(()=> {
                                 handler.OnTransactionDone(res);
                                 if (cnt == 1 || PosRequsetToFinishExecution(res))
                                 {
-                                    OnFinish("پایان عملیات");
+                                    worker.Join();
                                     serverSocket.Close();
+                                    OnFinish("پایان عملیات");
                                 }
                             });
                             t.IsBackground = true;

@@ -221,7 +221,7 @@ namespace PosInterface.CommandMessage
             }
 
             string[] DataArray = strbuffer.Split(new string[] { "," }, StringSplitOptions.None);
-            switch (strbuffer.Substring(0, 8))
+            switch (strbuffer.Length < 8 ? "" : strbuffer.Substring(0, 8))
             {
                 case "$POSBUY,":
                     {
