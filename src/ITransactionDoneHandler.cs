@@ -1,5 +1,4 @@
 using PosInterface.CommandMessage;
-using System.Security.Cryptography;
 
 namespace PosInterface
 {

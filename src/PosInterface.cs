@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using PosInterface.CommandMessage;
 using PosInterface.CommandExecutor;
