@@ -79,8 +79,6 @@ namespace PosInterface.CommandMessage
         private static byte[] MakeBillCommand(string PaymentIds, string BillIds, DateTime Date, 
             int MessageId, out int ExpectedResponseCount)
         {
-            ExpectedResponseCount = 0;
-
             string iCommand = string.Empty;
 
             string[] PaymentIdArray = PaymentIds.Split(new char[] { ';' });
@@ -105,18 +103,16 @@ namespace PosInterface.CommandMessage
             string iCommand = string.Empty;
 
             string[] shebaArray = Tashim.Split(new char[] { ';' });
-            ShebaCount = 0;
-            ShebaCount = shebaArray.GetLength(0);
-            ShebaCount = ShebaCount / 2;
+            ShebaCount = shebaArray.GetLength(0) / 2;
 
             iCommand = "PC";
             iCommand += "BUY,";
-            iCommand += Convert.ToString(PaymentAmount) + "," + InvoiceNumber + "," + SetDateTimeFormat(Date);
+            iCommand += PaymentAmount + "," + InvoiceNumber + "," + SetDateTimeFormat(Date);
             iCommand += "," + Convert.ToString(MessageId);
             iCommand += "," + Convert.ToString(ShebaCount);
             for (int i = 0; i < ShebaCount; i++)
                 iCommand += "," + shebaArray[2 * i] + "," + shebaArray[2 * i + 1];
-            iCommand += "," + Convert.ToString(pcposAppId);
+            iCommand += "," + pcposAppId;
 
             byte[] ReqPacket = MakeByteArrayCommand(ref iCommand);
 
@@ -128,14 +124,12 @@ namespace PosInterface.CommandMessage
             string iCommand = string.Empty;
 
             string[] shebaArray = Tashim.Split(new char[] { ';' });
-            ShebaCount = 0;
-            ShebaCount = shebaArray.GetLength(0);
-            ShebaCount = ShebaCount / 2;
+            ShebaCount = shebaArray.GetLength(0) / 2;
 
             iCommand = "PC";
             iCommand += "BWI,";
             iCommand += Convert.ToString(inquiryCode);
-            iCommand += "," + Convert.ToString(PaymentAmount) + "," + InvoiceNumber + "," + SetDateTimeFormat(Date);
+            iCommand += "," + PaymentAmount + "," + InvoiceNumber + "," + SetDateTimeFormat(Date);
             iCommand += "," + Convert.ToString(MessageId);
             iCommand += "," + Convert.ToString(ShebaCount);
             for (int i = 0; i < ShebaCount; i++)
@@ -298,7 +292,6 @@ namespace PosInterface.CommandMessage
             if (fromIndex > 0)
             {
                 var originalDataList = lstBytes.GetRange(1, fromIndex - 1);
-                string originalData = UTF8Encoding.ASCII.GetString(originalDataList.ToArray());
                 byte theCkSum = MakeCheckSum(originalDataList.ToArray());
                 string theCkSumstr = theCkSum.ToString("X2");
 
@@ -328,7 +321,7 @@ namespace PosInterface.CommandMessage
                     result.Stan = string.Copy(DataArray[4]);
             if (DataArray.Length > 5)
                 if (!string.IsNullOrEmpty(DataArray[5]))
-                    result.DateTime = Convert.ToString(DataArray[5]);
+                    result.DateTime = string.Copy(DataArray[5]);
             if (DataArray.Length > 6) 
                 if (!string.IsNullOrEmpty(DataArray[6]))
                     result.MerchantId = string.Copy(DataArray[6]);
