@@ -279,7 +279,7 @@ namespace PosInterface
             res.DateTime = String.Copy(DateTime);
             res.ErrorCode = ErrorCode;
             res.ErrorMsg = String.Copy(ErrorMsg);
-            res.InvoiceNumber = String.Copy(InvoiceNumber); ;
+            res.InvoiceNumber = String.Copy(InvoiceNumber);
             res.MerchantId = String.Copy(MerchantId);
             res.MessageId = String.Copy(MessageId);
             res.PaymentAmount = String.Copy(PaymentAmount);

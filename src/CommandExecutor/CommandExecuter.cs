@@ -121,7 +121,7 @@ namespace PosInterface.CommandExecutor
                 TransactionResult result = null;
                 bool isValidData = true;
                 var isError = false;
-                while (result == null & isValidData && length < maxCommandLen && !isError && !executionTimer.isTimeOut())
+                while (result == null && isValidData && length < maxCommandLen && !isError && !executionTimer.isTimeOut())
                 {
                     try
                     {
@@ -312,7 +312,7 @@ namespace PosInterface.CommandExecutor
                 TransactionResult result = null;
                 bool isValidData = true;
                 bool isError = false;
-                while (result == null & isValidData && length < maxCommandLen && !isError && !executionTimer.isTimeOut())
+                while (result == null && isValidData && length < maxCommandLen && !isError && !executionTimer.isTimeOut())
                 {
                     try
                     {
