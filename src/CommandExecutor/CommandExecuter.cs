@@ -404,8 +404,8 @@ namespace PosInterface.CommandExecutor
                     {
                         try
                         {
-                            var ar = result.AsyncState as Socket;
-                            connectedSocket = ar.EndAccept(result);
+                            var listener = result.AsyncState as Socket;
+                            connectedSocket = listener.EndAccept(result);
                         }
                         catch (Exception) { }
                     }
@@ -444,8 +444,8 @@ namespace PosInterface.CommandExecutor
                     {
                         try
                         {
-                            var ar = result.AsyncState as Socket;
-                            ar.EndConnect(result);
+                            var client = result.AsyncState as Socket;
+                            client.EndConnect(result);
                             connected = true;
                             Thread.Sleep(200);
                         }
