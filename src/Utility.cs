@@ -72,14 +72,11 @@ namespace PosInterface
         {
             string hex = "";
 
-            string temp = asciiString;
-            for (int i = 0; i < temp.Length; i++)
+            for (int i = 0; i < asciiString.Length; i++)
             {
-                char cha = temp[i];
-                int a = cha;
                 // Lowercase, two or more digits per character. Characters above 0xFF produce more
                 // than two hex digits.
-                hex += string.Format("{0:x2}", Convert.ToUInt32(a.ToString()));
+                hex += string.Format("{0:x2}", (int)asciiString[i]);
             }
 
             return hex;
