@@ -156,15 +156,15 @@ namespace PosInterface.CommandMessage
         {
             data += ",";
 
-            byte[] ba = UTF8Encoding.ASCII.GetBytes(data);
+            byte[] ba = Encoding.ASCII.GetBytes(data);
             byte ckSum = MakeCheckSum(ba);
 
             string ckSumstr = ckSum.ToString("X2");
-            byte[] ckSumBa = UTF8Encoding.ASCII.GetBytes(ckSumstr);
+            byte[] ckSumBa = Encoding.ASCII.GetBytes(ckSumstr);
 
-            byte[] starter = UTF8Encoding.ASCII.GetBytes("$");
-            byte[] ckStarter = UTF8Encoding.ASCII.GetBytes("*");
-            byte[] ender = UTF8Encoding.ASCII.GetBytes("\r\n");
+            byte[] starter = Encoding.ASCII.GetBytes("$");
+            byte[] ckStarter = Encoding.ASCII.GetBytes("*");
+            byte[] ender = Encoding.ASCII.GetBytes("\r\n");
 
             List<byte> finalData = new List<byte>();
             finalData.AddRange(starter);
@@ -208,7 +208,7 @@ namespace PosInterface.CommandMessage
             {
                 return ExtractCommandResponseReturnIncomplete(out isValidData, out result);
             }
-            string strbuffer = UTF8Encoding.ASCII.GetString(buffer, 0, size);
+            string strbuffer = Encoding.ASCII.GetString(buffer, 0, size);
             if (!strbuffer.EndsWith("\r\n"))
             {
                 return ExtractCommandResponseReturnIncomplete(out isValidData, out result);
@@ -284,8 +284,8 @@ namespace PosInterface.CommandMessage
         private static bool ExtractTransactionResult(string[] DataArray, TransactionResult result, 
             string strbuffer, out bool isValidData)
         {
-            var CheckSumStarter = UTF8Encoding.ASCII.GetBytes("*");
-            var bytes = UTF8Encoding.ASCII.GetBytes(strbuffer);
+            var CheckSumStarter = Encoding.ASCII.GetBytes("*");
+            var bytes = Encoding.ASCII.GetBytes(strbuffer);
             var lstBytes = new List<byte>(bytes);
             int fromIndex = lstBytes.FindIndex(i => i == CheckSumStarter[0]);
             int toIndex = lstBytes.FindIndex(i => i == (byte)13);
@@ -296,7 +296,7 @@ namespace PosInterface.CommandMessage
                 string theCkSumstr = theCkSum.ToString("X2");
 
                 var ckSumList = lstBytes.GetRange(fromIndex+1, toIndex - fromIndex-1);
-                string ckSum = UTF8Encoding.ASCII.GetString(ckSumList.ToArray());
+                string ckSum = Encoding.ASCII.GetString(ckSumList.ToArray());
                 if (ckSum != theCkSumstr)
                 {
                     return ExtractCommandResponseReturnInvaild(out isValidData, out result);
