@@ -800,7 +800,7 @@ namespace PosInterface
         
         #endregion Public Method
         
-        #region MyRegion
+        #region Property
         public int TimeOutPerTransaction
         {
             get { return _timeOutPerTransaction; }
